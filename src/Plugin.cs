@@ -60,7 +60,7 @@ public sealed class Plugin : BaseUnityPlugin {
     /// and the Fit button set it, LocateOn clears it.
     /// </summary>
     bool fullFitPending = true;
-    ConfigEntry<KeyCode>[] kindDots;
+    ConfigEntry<bool>[] kindDots;
     ConfigEntry<bool>[] kindLabels;
     /// <summary>
     /// Floors offered on the left panel, ascending; RefreshFloors rebuilds it at most once per
