@@ -92,6 +92,19 @@ namespace UnityEngine
             queued.Add(e);
         }
 
+        /// <summary>Destroys every object, kept-on-load ones too, and starts a new scene: a fresh world.</summary>
+        public static void Clear()
+        {
+            foreach (GameObject go in GameObject.all.ToArray())
+                if (go && go.transform.parent == null) Object.Destroy(go);
+            SceneManagement.SceneManager.LoadNewScene();
+            queued.Clear();
+            pressed.Clear();
+            pendingReadbacks.Clear();
+            Drawn.Clear();
+            Errors.Clear();
+        }
+
         public static void Frame(float deltaTime)
         {
             Time.frameCount++;
