@@ -19,6 +19,7 @@ public sealed class Host
     public readonly Plugin Plugin;
     readonly TextWriter output;
     int sent;
+    Vector3 lastPosition;
 
     public Host(string configFolder, TextWriter output)
     {
@@ -32,6 +33,7 @@ public sealed class Host
         UnityEngine.Object.DontDestroyOnLoad(manager);
         Plugin = manager.AddComponent<Plugin>();
         Frame();
+        lastPosition = Level.Controller.transform.position;
     }
 
     public string ConfigFile => Path.Combine(Paths.ConfigPath, Plugin.Id + ".cfg");
@@ -104,6 +106,7 @@ public sealed class Host
             case "show":
                 foreach (Drawn d in Engine.Drawn.Where(d => d.Kind != "texture" && d.Text.Length > 0 && (d.Color.r + d.Color.g + d.Color.b > 0f)))
                     output.WriteLine($"  {d.Kind,-6} {d.Rect,-26} {d.Text}");
+                output.WriteLine($"  and {Engine.Drawn.Count(d => d.Kind == "texture")} textures (map, markers, route dots)");
                 break;
             case "config":
                 output.Write(File.ReadAllText(ConfigFile));
@@ -127,5 +130,7 @@ public sealed class Host
                 output.WriteLine("unknown command: " + w[0]);
                 break;
         }
+        if (Level.Controller && (Level.Controller.transform.position - lastPosition).magnitude > 1f)
+            output.WriteLine("player: now at " + (lastPosition = Level.Controller.transform.position));
     }
 }
