@@ -28,6 +28,8 @@ public sealed class Host
         PhotonNetwork.Sent.Clear();
         ManualLogSource.History.Clear();
         Level = Level.Build();
+        // The game runs a second before the loader starts the plug-in.
+        for (int i = 0; i < 30; i++) Engine.Frame(Step);
         Paths.ConfigPath = configFolder;
         GameObject manager = new("BepInEx_Manager");
         UnityEngine.Object.DontDestroyOnLoad(manager);

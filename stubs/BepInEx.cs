@@ -223,7 +223,9 @@ namespace BepInEx.Configuration
             Entries[definition] = entry;
             if (OrphanedEntries.TryGetValue(definition, out string saved))
             {
-                entry.SetSerializedValue(saved);
+                // A saved value that does not parse leaves the default in place.
+                try { entry.SetSerializedValue(saved); }
+                catch (Exception) { }
                 OrphanedEntries.Remove(definition);
             }
             if (SaveOnConfigSet) Save();
