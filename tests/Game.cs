@@ -32,5 +32,10 @@ public sealed class Game
     public static string[] Texts => Engine.Drawn.Where(d => d.Kind != "texture").Select(d => d.Text).ToArray();
     public static Drawn Find(string text) => Engine.Drawn.Last(d => d.Text == text);
     public void Click(string text) { Rect r = Find(text).Rect; Run($"click {r.center.x} {r.center.y}"); }
+    /// <summary>Opens the full map and lets it render.</summary>
+    public void Open() => Run("key M", "wait 0.3");
+    /// <summary>Where the full map drew the marker of a label (the label stands 8 px right of it and 9 px up).</summary>
+    public static Vector2 Marker(string label) { Rect r = Find(label).Rect; return new Vector2(r.x - 8f, r.y + 9f); }
+    public void Click(string command, Vector2 at) => Run($"{command} {at.x} {at.y}");
     public static bool Logged(string part) => ManualLogSource.History.Any(l => l.Contains(part));
 }
