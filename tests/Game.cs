@@ -37,5 +37,6 @@ public sealed class Game
     /// <summary>Where the full map drew the marker of a label (the label stands 8 px right of it and 9 px up).</summary>
     public static Vector2 Marker(string label) { Rect r = Find(label).Rect; return new Vector2(r.x - 8f, r.y + 9f); }
     public void Click(string command, Vector2 at) => Run($"{command} {at.x} {at.y}");
+    public static void Near(Vector3 expected, Vector3 actual) => Assert.True((expected - actual).magnitude < 0.001f, $"{expected} != {actual}");
     public static bool Logged(string part) => ManualLogSource.History.Any(l => l.Contains(part));
 }
