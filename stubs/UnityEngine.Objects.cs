@@ -262,6 +262,7 @@ namespace UnityEngine
         public Transform parent { get => parentTransform; set => SetParent(value, true); }
         public Transform root => parentTransform == null ? this : parentTransform.root;
         public int childCount => children.Count;
+        public Transform GetChild(int index) => children[index];
 
         public Matrix4x4 localToWorldMatrix
         {
