@@ -54,6 +54,27 @@ public class NavigationTests
         Assert.False(BlueRoute);
     }
 
+    static Vector3 FirstDot => Dots("AlwaysMap.DotBlue").First(t => t.gameObject.activeSelf).position - Vector3.up * 0.2f;
+    static float Phase => Time.unscaledTime * 2.4f % 1.4f;
+
+    [Fact]
+    public void The_route_is_recalculated_only_after_a_move_over_a_unit_or_0_3_seconds()
+    {
+        Game game = new(Labels);
+        game.Open();
+        game.Click("rclick", Game.Marker("$250"));
+        game.Run("wait 0.03");
+        Transform vase = game.Level.Vase.transform;
+        vase.position += new Vector3(0.5f, 0f, 0f);
+        game.Run("wait 0.03");
+        Assert.Equal(Phase, Vector3.Distance(FirstDot, new Vector3(-8f, 0f, 6f)), 3);
+        game.Run("wait 0.3");
+        Assert.Equal(Phase, Vector3.Distance(FirstDot, new Vector3(-7.5f, 0f, 6f)), 3);
+        vase.position += new Vector3(1.5f, 0f, 0f);
+        game.Run("wait 0.03");
+        Assert.Equal(Phase, Vector3.Distance(FirstDot, new Vector3(-6f, 0f, 6f)), 3);
+    }
+
     [Fact]
     public void Level_dots_lie_every_1_4_units_from_the_target_and_hide_when_switched_off()
     {
