@@ -5,7 +5,6 @@ namespace AlwaysMap.Tests;
 
 public class FullMapTests
 {
-    const string Labels = "[4.Markers]\nLabel: valuables = true\n";
     const string Title = "FULL MAP · drag to pan · wheel to zoom · hold right mouse: waypoint · M / Esc close";
 
     [Fact]
@@ -32,7 +31,7 @@ public class FullMapTests
     [Fact]
     public void Floors_change_by_button_and_page_keys_and_show_the_floors_next_to_them()
     {
-        Game game = new(Labels);
+        Game game = new(Game.ValuableLabels);
         game.Open();
         Assert.Contains("Floor 0 (you)", Game.Texts);
         Assert.Contains("↑ $40", Game.Texts);

@@ -14,6 +14,8 @@ namespace AlwaysMap.Tests;
 
 public sealed class Game
 {
+    /// <summary>A config that turns the valuables' labels on, so their markers can be found by price.</summary>
+    public const string ValuableLabels = "[4.Markers]\nLabel: valuables = true\n";
     public readonly Host Host;
     public readonly StringWriter Output = new();
     public Level Level => Host.Level;

@@ -10,7 +10,7 @@ public class LeaveTests
 
     static Game Busy()
     {
-        Game game = new("[4.Markers]\nLabel: valuables = true\n");
+        Game game = new(Game.ValuableLabels);
         game.Open();
         game.Run("hold 931 540 931 440");
         game.Click("rclick", Game.Marker("$250"));

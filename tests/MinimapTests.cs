@@ -6,7 +6,7 @@ namespace AlwaysMap.Tests;
 
 public class MinimapTests
 {
-    const string Labels = "[4.Markers]\nLabel: valuables = true\nLabel: enemies = true\nLabel: items = true\n";
+    const string Labels = Game.ValuableLabels + "Label: enemies = true\nLabel: items = true\n";
 
     [Fact]
     public void The_minimap_renders_the_floor_and_draws_its_markers()

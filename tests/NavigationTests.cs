@@ -6,8 +6,6 @@ namespace AlwaysMap.Tests;
 
 public class NavigationTests
 {
-    const string Labels = "[4.Markers]\nLabel: valuables = true\n";
-
     static Transform[] Dots(string material) => Object.FindObjectsByType<MeshRenderer>(FindObjectsSortMode.None)
         .Where(r => r.name == "AlwaysMap.NavDot" && r.sharedMaterial.name == material).Select(r => r.transform).ToArray();
 
@@ -16,7 +14,7 @@ public class NavigationTests
     [Fact]
     public void A_right_click_navigates_with_a_blue_route_on_both_maps_and_dots_in_the_level()
     {
-        Game game = new(Labels);
+        Game game = new(Game.ValuableLabels);
         Assert.NotEmpty(Dots("AlwaysMap.DotWhite"));
         game.Open();
         game.Click("rclick", Game.Marker("$250"));
@@ -40,7 +38,7 @@ public class NavigationTests
     [Fact]
     public void Stop_ends_navigation_and_a_target_that_is_gone_drops_itself()
     {
-        Game game = new(Labels);
+        Game game = new(Game.ValuableLabels);
         game.Open();
         game.Click("rclick", Game.Marker("$250"));
         game.Run("wait 0.1");
@@ -60,7 +58,7 @@ public class NavigationTests
     [Fact]
     public void The_route_is_recalculated_only_after_a_move_over_a_unit_or_0_3_seconds()
     {
-        Game game = new(Labels);
+        Game game = new(Game.ValuableLabels);
         game.Open();
         game.Click("rclick", Game.Marker("$250"));
         game.Run("wait 0.03");
@@ -78,7 +76,7 @@ public class NavigationTests
     [Fact]
     public void Level_dots_lie_every_1_4_units_from_the_target_and_hide_when_switched_off()
     {
-        Game game = new(Labels);
+        Game game = new(Game.ValuableLabels);
         game.Open();
         game.Click("rclick", Game.Marker("$250"));
         game.Run("wait 0.03");

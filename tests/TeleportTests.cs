@@ -5,12 +5,10 @@ namespace AlwaysMap.Tests;
 
 public class TeleportTests
 {
-    const string Labels = "[4.Markers]\nLabel: valuables = true\n";
-
     [Fact]
     public void A_click_selects_a_marker_and_teleport_moves_the_player_beside_it()
     {
-        Game game = new(Labels);
+        Game game = new(Game.ValuableLabels);
         game.Open();
         game.Click("click", Game.Marker("$250"));
         game.Run("wait 0.1");
@@ -47,7 +45,7 @@ public class TeleportTests
     [InlineData("gone", "That target no longer exists.")]
     public void Teleport_is_refused_when_disabled_dead_or_gone(string why, string message)
     {
-        Game game = new(Labels + (why == "disabled" ? "[3.Map]\nAllow teleport from full map = false\n" : ""));
+        Game game = new(Game.ValuableLabels + (why == "disabled" ? "[3.Map]\nAllow teleport from full map = false\n" : ""));
         game.Open();
         game.Click("click", Game.Marker("$250"));
         if (why == "dead") game.Level.Player.deadSet = true;
