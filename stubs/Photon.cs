@@ -18,7 +18,6 @@ namespace ExitGames.Client.Photon
     {
         public bool Reliability;
         public static readonly SendOptions SendReliable = new SendOptions { Reliability = true };
-        public static readonly SendOptions SendUnreliable = new SendOptions { Reliability = false };
     }
 }
 
@@ -82,8 +81,6 @@ namespace Photon.Pun
             CurrentRoom.Players[localActor] = LocalPlayer;
             return CurrentRoom;
         }
-
-        public static void LeaveRoom() => CurrentRoom = null;
 
         public static void Deliver(int sender, byte code, object content) =>
             NetworkingClient.Receive(new EventData { Sender = sender, Code = code, CustomData = content });

@@ -57,7 +57,6 @@ namespace UnityEngine
         Color32[] Readable => readable ? pixels : throw new UnityException("Texture '" + name + "' is not readable.");
 
         public void SetPixel(int x, int y, Color color) => Readable[y * width + x] = color;
-        public Color GetPixel(int x, int y) => Readable[y * width + x];
         public void SetPixels32(Color32[] colors) => Array.Copy(colors, Readable, pixels.Length);
         public void Apply(bool updateMipmaps = true, bool makeNoLongerReadable = false) => readable &= !makeNoLongerReadable;
 
@@ -235,7 +234,6 @@ namespace UnityEngine
         public bool isEmpty => colors.Count == 0;
         public void Clear() => colors.Clear();
         public void SetColor(string name, Color value) => colors[name] = value;
-        public Color GetColor(string name) => colors.TryGetValue(name, out Color c) ? c : default;
     }
 
     public sealed class MeshFilter : Component
@@ -294,7 +292,6 @@ namespace UnityEngine
         public bool loop { get; set; }
         public int positionCount { get => positions.Length; set => Array.Resize(ref positions, value); }
         public void SetPosition(int index, Vector3 position) => positions[index] = position;
-        public Vector3 GetPosition(int index) => positions[index];
         public float startWidth { get; set; } = 1f;
         public float endWidth { get; set; } = 1f;
         public float widthMultiplier { get; set; } = 1f;

@@ -24,7 +24,6 @@ namespace UnityEngine
     {
         public static float time { get; internal set; }
         public static float unscaledTime { get; internal set; }
-        public static float deltaTime { get; internal set; }
         public static int frameCount { get; internal set; }
     }
 
@@ -108,7 +107,6 @@ namespace UnityEngine
         public static void Frame(float deltaTime)
         {
             Time.frameCount++;
-            Time.deltaTime = deltaTime;
             Time.time += deltaTime;
             Time.unscaledTime += deltaTime;
             foreach (Action readback in pendingReadbacks.ToArray()) readback();

@@ -294,7 +294,6 @@ namespace UnityEngine
             this.rotation = rotation;
         }
 
-        public void SetParent(Transform newParent) => SetParent(newParent, true);
         public void SetParent(Transform newParent, bool worldPositionStays)
         {
             Vector3 worldPosition = position;
@@ -311,7 +310,6 @@ namespace UnityEngine
         }
 
         public Vector3 TransformVector(Vector3 v) => localToWorldMatrix.MultiplyVector(v);
-        public Vector3 TransformPoint(Vector3 p) => localToWorldMatrix.MultiplyPoint3x4(p);
 
         public bool IsChildOf(Transform other)
         {
