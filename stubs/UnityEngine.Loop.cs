@@ -73,8 +73,7 @@ namespace UnityEngine
 
         /// <summary>What the last Repaint pass drew: labels, buttons and textures with their screen rects.</summary>
         public static readonly List<Drawn> Drawn = new List<Drawn>();
-        /// <summary>Exceptions thrown out of message methods, which the engine logs and goes on.</summary>
-        public static readonly List<Exception> Errors = new List<Exception>();
+        static readonly Dictionary<Type, int> order = new Dictionary<Type, int>();
 
         /// <summary>A key pressed before the next frame: Input.GetKeyDown sees it, and OnGUI gets its KeyDown.</summary>
         public static void Press(KeyCode key)
@@ -101,7 +100,6 @@ namespace UnityEngine
             pressed.Clear();
             pendingReadbacks.Clear();
             Drawn.Clear();
-            Errors.Clear();
         }
 
         public static void Frame(float deltaTime)
@@ -136,17 +134,23 @@ namespace UnityEngine
         {
             Behaviour[] behaviours = GameObject.all.ToArray().Where(g => g.activeInHierarchy)
                 .SelectMany(g => g.components.OfType<Behaviour>())
-                .OrderBy(b => b.GetType().GetCustomAttribute<DefaultExecutionOrder>()?.order ?? 0).ToArray();
+                .OrderBy(b => Order(b.GetType())).ToArray();
             foreach (Behaviour b in behaviours)
                 if (b.isActiveAndEnabled) Invoke(b, message);
         }
 
+        static int Order(Type type)
+        {
+            if (!order.TryGetValue(type, out int value)) order[type] = value = type.GetCustomAttribute<DefaultExecutionOrder>()?.order ?? 0;
+            return value;
+        }
+
+        // Like the engine, an exception out of a message method is logged and the loop goes on.
         internal static void Invoke(Behaviour b, string message)
         {
             try { b.Send(message); }
             catch (TargetInvocationException error)
             {
-                Errors.Add(error.InnerException);
                 Console.Error.WriteLine(b.GetType().Name + "." + message + ": " + error.InnerException);
             }
         }
