@@ -94,8 +94,9 @@ namespace AlwaysMap
                 // at age 0.5 with scale 1.9.
                 float age = (time * 0.45f + index * 0.5f) % 1f;
                 this.Rings[index].localScale = Vector3.one * (0.5f + age * 2.8f);
-                // RingLines is read at the same index, pairing each line with its ring.
-                if (this.RingLines[index])
+                // RingLines is read at the same index, pairing each line with its ring; a missing
+                // line is skipped.
+                if (this.RingLines != null && index < this.RingLines.Length && this.RingLines[index])
                 {
                     // Fades in over the first eighth of the cycle, then falls off quadratically:
                     // age 0.5 gives 0.25, so alpha is 0.225.

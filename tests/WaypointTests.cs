@@ -36,6 +36,19 @@ public class WaypointTests
     }
 
     [Theory]
+    [InlineData(-1)]
+    [InlineData(0)]
+    public void A_beam_skips_the_ring_lines_left_null_or_missing(int lines)
+    {
+        Game game = new();
+        WaypointBeamFx fx = new GameObject("Beam").AddComponent<WaypointBeamFx>();
+        fx.Rings = new[] { new GameObject("Ring0").transform, new GameObject("Ring1").transform };
+        fx.RingLines = lines < 0 ? null : new LineRenderer[lines];
+        game.Run("wait 0.1");
+        Assert.NotEqual(Vector3.one, fx.Rings[1].localScale);
+    }
+
+    [Theory]
     [InlineData(false, 4.1f)]
     [InlineData(true, 7.05f)]
     public void Off_the_navmesh_a_waypoint_stands_on_the_ground_a_ray_finds_else_at_the_floor_height(bool shelf, float height)
