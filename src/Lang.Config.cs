@@ -3,7 +3,7 @@
  * Chinese, and rebinds already-bound BepInEx config entries when the chosen language changes. Lang
  * holds the text getters and the table of rows, and each getter calls Pick, which reads Idx, so a
  * text is worked out again on every access. LangHost.Init must run first to bind the language
- * entry and gather the values the file holds under unbound keys. B then binds each setting under
+ * entry and gather the values the file holds under unbound keys. Bind then binds each setting under
  * the current language and restores a saved value, and Finish applies the texts once and drops the
  * gathered values. Tick polls for a language change, re-keys the entries by reflection, saves the
  * file and schedules a rebuild of the settings menu.
@@ -237,7 +237,7 @@ internal static class Lang
         "Auto = 跟随游戏语言；不支持的语言使用英文。选择 English 或 中文 可手动覆盖。");
 
     /// <summary>
-    /// Row ids are what LangHost.B and Lang.Find look up; the legacy section and key are the names
+    /// Row ids are what LangHost.Bind and Lang.Find look up; the legacy section and key are the names
     /// the file may still hold, read once at bind time and then removed from the orphans by Apply.
     /// </summary>
     internal static readonly Row[] Rows =
@@ -293,12 +293,12 @@ internal static class LangHost
     /// </summary>
     private static ConfigFile _config;
     /// <summary>
-    /// Entries bound through B, keyed by row id; the language entry is held in Lang.Cur instead.
+    /// Entries bound through Bind, keyed by row id; the language entry is held in Lang.Cur instead.
     /// </summary>
     private static readonly Dictionary<string, ConfigEntryBase> Entries = new Dictionary<string, ConfigEntryBase>();
     /// <summary>
     /// Serialized values the file held under keys no entry was bound to, captured in Init and read
-    /// by B until Finish clears them.
+    /// by Bind until Finish clears them.
     /// </summary>
     private static readonly Dictionary<ConfigDefinition, string> Saved = new Dictionary<ConfigDefinition, string>();
     /// <summary>
@@ -338,7 +338,7 @@ internal static class LangHost
     /// time and restores from the captured values that Finish clears. If it is called twice with
     /// one id, only the later entry stays in Entries.
     /// </summary>
-    internal static ConfigEntry<T> B<T>(string id, T defaultValue, AcceptableValueBase range = null)
+    internal static ConfigEntry<T> Bind<T>(string id, T defaultValue, AcceptableValueBase range = null)
     {
         Lang.Row row = Lang.Find(id);
         int i = Lang.Idx;
@@ -375,7 +375,7 @@ internal static class LangHost
 
     /// <summary>
     /// Applies the current language to every entry bound so far, then drops the captured values;
-    /// after this, B can no longer restore values from other keys.
+    /// after this, Bind can no longer restore values from other keys.
     /// </summary>
     internal static void Finish()
     {
@@ -425,7 +425,7 @@ internal static class LangHost
             // Removal uses each entry's current Definition, which is still the key the entry was
             // stored under.
             foreach (ConfigEntryBase entry in all) owned.Remove(entry.Definition);
-            // Every id in Entries was already accepted by Lang.Find in B, so the row is found
+            // Every id in Entries was already accepted by Lang.Find in Bind, so the row is found
             // here.
             foreach (KeyValuePair<string, ConfigEntryBase> pair in Entries) Localize(pair.Value, Lang.Find(pair.Key), i);
             Localize(Lang.Cur, Lang.Language, i);

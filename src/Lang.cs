@@ -234,7 +234,7 @@ namespace AlwaysMap
         /// Binds under the current language's names and records the entry by id, so Apply can
         /// rename it later. A repeated id replaces the earlier record.
         /// </summary>
-        internal static ConfigEntry<T> B<T>(string id, T defaultValue, AcceptableValueBase range = null)
+        internal static ConfigEntry<T> Bind<T>(string id, T defaultValue, AcceptableValueBase range = null)
         {
             Lang.Row row = Lang.Find(id);
             int language = Lang.Idx;
@@ -277,7 +277,7 @@ namespace AlwaysMap
         internal static void Finish()
         {
             Apply();
-            // Saved holds only what the file had at Init. After this, B restores nothing.
+            // Saved holds only what the file had at Init. After this, Bind restores nothing.
             Saved.Clear();
         }
 

@@ -251,7 +251,7 @@ namespace AlwaysMap
         private static float _refreshAt = -1f;
 
         /// <summary>
-        /// Must run before any B call. The orphaned entries hold values read from the file that no
+        /// Must run before any Bind call. The orphaned entries hold values read from the file that no
         /// bound setting has claimed yet; copying them lets later binds under new names recover
         /// values saved under legacy or other-language names.
         /// </summary>
@@ -287,7 +287,7 @@ namespace AlwaysMap
         /// Binds under the names of the current language and remembers the entry by id so Apply can
         /// rename it later. A repeated id replaces the earlier entry in that map.
         /// </summary>
-        internal static ConfigEntry<T> B<T>(string id, T defaultValue, AcceptableValueBase range = null)
+        internal static ConfigEntry<T> Bind<T>(string id, T defaultValue, AcceptableValueBase range = null)
         {
             Lang.Row row = Lang.Find(id);
             int i = Lang.Idx;
@@ -333,7 +333,7 @@ namespace AlwaysMap
         }
 
         /// <summary>
-        /// Call after every B call. Saved is cleared here, so a later bind can no longer recover
+        /// Call after every Bind call. Saved is cleared here, so a later bind can no longer recover
         /// old-name values.
         /// </summary>
         internal static void Finish()

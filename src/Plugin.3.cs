@@ -779,26 +779,26 @@ public sealed class Plugin : BaseUnityPlugin
         // Auto-save is turned off. Saves happen explicitly on toggle, on the end of a drag, and on
         // StopEditing, so per-frame drag writes do not reach disk.
         Log = Logger; Config.SaveOnConfigSet=false; LangHost.Init(Config);
-        visible = LangHost.B("visible",true,null);
-        toggleKey = LangHost.B("toggle",KeyCode.F4,null);
-        editKey = LangHost.B("edit",KeyCode.F5,null);
-        fullKey = LangHost.B("fullkey",KeyCode.M,null);
-        allowTeleport = LangHost.B("teleport",true,null);
-        reveal = LangHost.B("reveal",true,null); follow = LangHost.B("follow",true,null);
-        playersOn = LangHost.B("players",true,null); selfOn=LangHost.B("self",true,null);cartsOn=LangHost.B("carts",true,null);
-        enemiesOn = LangHost.B("enemies",true,null); valuablesOn = LangHost.B("valuables",true,null);
-        namesOn = LangHost.B("labels",true,null);
-        itemsOn = LangHost.B("items",true,null);
-        navigationOn = LangHost.B("navigation",true,null);
-        rotateWithView = LangHost.B("rotate",true,null);
-        rotateInverted = LangHost.B("rotatedir",false,null);
-        hintsOn = LangHost.B("hints",true,null);
-        legendOn = LangHost.B("legend",true,null);
-        minValue = LangHost.B("minvalue",0f,new AcceptableValueRange<float>(0,1000000));
-        x = LangHost.B("x",.74f,new AcceptableValueRange<float>(0,1)); y = LangHost.B("y",.04f,new AcceptableValueRange<float>(0,1));
-        size = LangHost.B("size",360f,new AcceptableValueRange<float>(240f,900f));
-        zoom = LangHost.B("zoom",5f,new AcceptableValueRange<float>(.5f,30f));
-        mapFps = LangHost.B("fps",30f,new AcceptableValueRange<float>(2f,30f)); mapResolution = LangHost.B("resolution",256,new AcceptableValueRange<int>(128, 512));
+        visible = LangHost.Bind("visible",true,null);
+        toggleKey = LangHost.Bind("toggle",KeyCode.F4,null);
+        editKey = LangHost.Bind("edit",KeyCode.F5,null);
+        fullKey = LangHost.Bind("fullkey",KeyCode.M,null);
+        allowTeleport = LangHost.Bind("teleport",true,null);
+        reveal = LangHost.Bind("reveal",true,null); follow = LangHost.Bind("follow",true,null);
+        playersOn = LangHost.Bind("players",true,null); selfOn=LangHost.Bind("self",true,null);cartsOn=LangHost.Bind("carts",true,null);
+        enemiesOn = LangHost.Bind("enemies",true,null); valuablesOn = LangHost.Bind("valuables",true,null);
+        namesOn = LangHost.Bind("labels",true,null);
+        itemsOn = LangHost.Bind("items",true,null);
+        navigationOn = LangHost.Bind("navigation",true,null);
+        rotateWithView = LangHost.Bind("rotate",true,null);
+        rotateInverted = LangHost.Bind("rotatedir",false,null);
+        hintsOn = LangHost.Bind("hints",true,null);
+        legendOn = LangHost.Bind("legend",true,null);
+        minValue = LangHost.Bind("minvalue",0f,new AcceptableValueRange<float>(0,1000000));
+        x = LangHost.Bind("x",.74f,new AcceptableValueRange<float>(0,1)); y = LangHost.Bind("y",.04f,new AcceptableValueRange<float>(0,1));
+        size = LangHost.Bind("size",360f,new AcceptableValueRange<float>(240f,900f));
+        zoom = LangHost.Bind("zoom",5f,new AcceptableValueRange<float>(.5f,30f));
+        mapFps = LangHost.Bind("fps",30f,new AcceptableValueRange<float>(2f,30f)); mapResolution = LangHost.Bind("resolution",256,new AcceptableValueRange<int>(128, 512));
         LangHost.Finish();
         Log.LogInfo("Always Map 1.5.2 loaded: " + toggleKey.Value + " toggle, " + editKey.Value + " edit. Local display only.");
     }

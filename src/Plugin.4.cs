@@ -52,20 +52,20 @@ namespace AlwaysMap
             // scroll-wheel zoom is only saved by one of those.
             Config.SaveOnConfigSet = false;
             LangHost.Init(Config);
-            visible = LangHost.B("visible", true); toggleKey = LangHost.B("toggle", UnityEngine.KeyCode.F4);
-            editKey = LangHost.B("edit", UnityEngine.KeyCode.F5);
-            reveal = LangHost.B("reveal", true); follow = LangHost.B("follow", true);
-            playersOn = LangHost.B("players", true); selfOn = LangHost.B("self", true); cartsOn = LangHost.B("carts", true);
-            enemiesOn = LangHost.B("enemies", true); valuablesOn = LangHost.B("valuables", true);
-            namesOn = LangHost.B("labels", true); itemsOn = LangHost.B("items", true);
-            navigationOn = LangHost.B("navigation", true); hintsOn = LangHost.B("hints", true);
-            legendOn = LangHost.B("legend", true); minValue = LangHost.B("minvalue",0f,new BepInEx.Configuration.AcceptableValueRange<float>(0,1_000_000));
-            x = LangHost.B("x", .74f, new BepInEx.Configuration.AcceptableValueRange<float>(0, 1));
-            y = LangHost.B("y", .04f, new BepInEx.Configuration.AcceptableValueRange<float>(0, 1));
-            size = LangHost.B("size", 360f, new BepInEx.Configuration.AcceptableValueRange<float>(240, 900));
-            zoom = LangHost.B("zoom", 5f, new BepInEx.Configuration.AcceptableValueRange<float>(.5f, 30));
-            mapFps = LangHost.B("fps", 10f, new BepInEx.Configuration.AcceptableValueRange<float>(2, 30));
-            mapResolution = LangHost.B("resolution", 256, new BepInEx.Configuration.AcceptableValueRange<int>(128, 512));
+            visible = LangHost.Bind("visible", true); toggleKey = LangHost.Bind("toggle", UnityEngine.KeyCode.F4);
+            editKey = LangHost.Bind("edit", UnityEngine.KeyCode.F5);
+            reveal = LangHost.Bind("reveal", true); follow = LangHost.Bind("follow", true);
+            playersOn = LangHost.Bind("players", true); selfOn = LangHost.Bind("self", true); cartsOn = LangHost.Bind("carts", true);
+            enemiesOn = LangHost.Bind("enemies", true); valuablesOn = LangHost.Bind("valuables", true);
+            namesOn = LangHost.Bind("labels", true); itemsOn = LangHost.Bind("items", true);
+            navigationOn = LangHost.Bind("navigation", true); hintsOn = LangHost.Bind("hints", true);
+            legendOn = LangHost.Bind("legend", true); minValue = LangHost.Bind("minvalue",0f,new BepInEx.Configuration.AcceptableValueRange<float>(0,1_000_000));
+            x = LangHost.Bind("x", .74f, new BepInEx.Configuration.AcceptableValueRange<float>(0, 1));
+            y = LangHost.Bind("y", .04f, new BepInEx.Configuration.AcceptableValueRange<float>(0, 1));
+            size = LangHost.Bind("size", 360f, new BepInEx.Configuration.AcceptableValueRange<float>(240, 900));
+            zoom = LangHost.Bind("zoom", 5f, new BepInEx.Configuration.AcceptableValueRange<float>(.5f, 30));
+            mapFps = LangHost.Bind("fps", 10f, new BepInEx.Configuration.AcceptableValueRange<float>(2, 30));
+            mapResolution = LangHost.Bind("resolution", 256, new BepInEx.Configuration.AcceptableValueRange<int>(128, 512));
             LangHost.Finish();
             Log.LogInfo("Always Map 1.1.0 loaded: " + toggleKey.Value + " toggle, " + editKey.Value + " edit. Local display only.");
         }
