@@ -242,22 +242,22 @@ internal static class MapExtras {
 
         // The first direction is the place's forward, flattened onto the horizontal plane. When
         // forward is almost vertical (flattened length under 0.1), world forward is used instead.
-        var right = Vector3.ProjectOnPlane(place.forward, Vector3.up);
-        if (right.sqrMagnitude < 0.01f) {
-            right = Vector3.forward;
+        var forward = Vector3.ProjectOnPlane(place.forward, Vector3.up);
+        if (forward.sqrMagnitude < 0.01f) {
+            forward = Vector3.forward;
         }
-        right = right.normalized;
-        // Entries pair by index with direction_name: the first, then turned +90 and -90 degrees
+        forward = forward.normalized;
+        // Entries pair by index with directionName: the first, then turned +90 and -90 degrees
         // about up, then the opposite.
-        var direction = new[] { right, Quaternion.Euler(0f, 90f, 0f) * right, Quaternion.Euler(0f, -90f, 0f) * right, -right };
-        var direction_name = new[] { "front", "right", "left", "back" };
+        var direction = new[] { forward, Quaternion.Euler(0f, 90f, 0f) * forward, Quaternion.Euler(0f, -90f, 0f) * forward, -forward };
+        var directionName = new[] { "front", "right", "left", "back" };
         // Try each direction in turn, walking outward when the spot is crowded.
         var offsets = new[] { 0f, 1.2f, 2.4f, 3.6f };
         for (var d = 0; d < direction.Length; d++) {
             for (var k = 0; k < offsets.Length; k++) {
                 if (Ground(around + direction[d] * (clearance + offsets[k]), walkable, 1.5f, out var spot)
                     && HorizontalDistance(spot, around) >= clearance - 0.3f) {
-                    how = $"{direction_name[d]} +{offsets[k]:0.0}m";
+                    how = $"{directionName[d]} +{offsets[k]:0.0}m";
                     return spot;
                 }
             }
@@ -325,11 +325,11 @@ internal static class MapExtras {
             yield break;
         }
 
-        var point2 = round.extractionPointCurrent;
+        var target = round.extractionPointCurrent;
         // When the current point is missing or completed, the first point in the list that is
         // neither completed nor idle is used; if none qualifies, nothing is yielded.
-        if (!point2 || point2.StateIs(ExtractionPoint.State.Completed)) {
-            point2 = null;
+        if (!target || target.StateIs(ExtractionPoint.State.Completed)) {
+            target = null;
             foreach (var entry in round.extractionPointList) {
                 if (!entry) {
                     continue;
@@ -339,16 +339,16 @@ internal static class MapExtras {
                     || candidate.StateIs(ExtractionPoint.State.Idle)) {
                     continue;
                 }
-                point2 = candidate;
+                target = candidate;
                 break;
             }
         }
-        if (!point2) {
+        if (!target) {
             yield break;
         }
 
         yield return new MarkerData {
-            Position = point2.transform.position,
+            Position = target.transform.position,
             Symbol = "E",
             Label = chinese ? "提取点" : "Extraction point",
             Color = navigationColor,

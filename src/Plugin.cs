@@ -458,13 +458,11 @@ public sealed class Plugin : BaseUnityPlugin {
         // Items and places are keyed by their Source transform, which stays the same object while
         // the thing exists, so a selection survives rebuilds.
         foreach (MapExtras.MarkerData item in MapExtras.Items(chinese))
-            if (item.Source != null) {
-                Transform transform = item.Source;
+            if (item.Source != null)
                 picks.Add(new Pick {
-                    Kind = PickKind.Item, Label = item.Label, Source = transform, Position = item.Position,
-                    Key = transform, Color = KindColor(PickKind.Item)
+                    Kind = PickKind.Item, Label = item.Label, Source = item.Source, Position = item.Position,
+                    Key = item.Source, Color = KindColor(PickKind.Item)
                 });
-            }
         foreach (EnemyParent e in enemies) {
             if (e == null || !e.Spawned || e.Enemy == null || !e.Enemy.isActiveAndEnabled) continue;
             if (e.Enemy.Health != null && (e.Enemy.Health.dead || e.Enemy.Health.deadImpulse)) continue;
@@ -957,7 +955,7 @@ public sealed class Plugin : BaseUnityPlugin {
             // nothing selected.
             rows.Add(new LocateRow {
                 Label = name, Tag = p.isLocal ? Lang.YouTag : dead ? Lang.DeadTag : null,
-                Source = source, Player = p, Key = p.isLocal ? null : (object)p, Color = p.isLocal ? MarkerPurple : MarkerBlue
+                Source = source, Player = p, Key = p.isLocal ? null : p, Color = p.isLocal ? MarkerPurple : MarkerBlue
             });
         }
         // Places are listed regardless of the filter; their Transform Key is what marks them as
@@ -1161,9 +1159,9 @@ public sealed class Plugin : BaseUnityPlugin {
         float x = point.x + 16f;
         if (x + CardWidth > fullMapRect.xMax - 4f) x = point.x - 16f - CardWidth;
         x = Mathf.Max(fullMapRect.x + 4f, x);
-        // The card is vertically centred on the marker, 55 px being half of CardHeight; the outer
-        // Max keeps the clamp range valid when the map is shorter than the card.
-        float y = Mathf.Clamp(point.y - 55f, fullMapRect.y + 4f, Mathf.Max(fullMapRect.y + 4f, fullMapRect.yMax - CardHeight - 4f));
+        // The card is vertically centred on the marker; the outer Max keeps the clamp range valid
+        // when the map is shorter than the card.
+        float y = Mathf.Clamp(point.y - CardHeight * 0.5f, fullMapRect.y + 4f, Mathf.Max(fullMapRect.y + 4f, fullMapRect.yMax - CardHeight - 4f));
         return new Rect(x, y, CardWidth, CardHeight);
     }
 
@@ -2696,11 +2694,11 @@ public sealed class Plugin : BaseUnityPlugin {
             w.Beam.transform.position = w.Position;
             return;
         }
-        Material additive = BeamMaterial();
+        Material beam = BeamMaterial();
         // Without a beam material the waypoint is shown on the maps and HUD only.
-        if (additive == null) return;
-        Material glow = glowMaterial != null ? glowMaterial : additive;
-        Material spark = sparkMaterial != null ? sparkMaterial : additive;
+        if (beam == null) return;
+        Material glow = glowMaterial != null ? glowMaterial : beam;
+        Material spark = sparkMaterial != null ? sparkMaterial : beam;
         Color face = WaypointColor(w);
         Color light = Color.Lerp(face, Color.white, 0.55f);
         GameObject root = new("AlwaysMap.Waypoint");
@@ -2709,7 +2707,7 @@ public sealed class Plugin : BaseUnityPlugin {
         fx.Tint = face;
         Vector3 from = new(0f, 0.05f, 0f), to = new(0f, BeamHeight, 0f);
         fx.Glow = MakeLine(root.transform, "Halo", glow, from, to, 3.4f, Straight(face, 0.42f), Straight(face, 0f));
-        fx.Mid = MakeLine(root.transform, "Body", additive, from, to, 0.95f, Straight(face, 0.8f), Straight(face, 0f));
+        fx.Mid = MakeLine(root.transform, "Body", beam, from, to, 0.95f, Straight(face, 0.8f), Straight(face, 0f));
         fx.Core = MakeLine(root.transform, "Core", glow, from, to, 0.24f, Straight(light, 1f), Straight(light, 0.05f));
         // Two intertwined corkscrew strands spiraling up the beam (animated by WaypointBeamFx).
         Transform helix = new GameObject("Helix").transform;

@@ -85,11 +85,11 @@ namespace AlwaysMap
             // A different map instance or the same map in a reloaded scene counts as a new source.
             // The cache is then rebuilt from scratch, and the one-shot pixel log is armed again.
             if (sourceMapId != map.GetInstanceID() ||
-                sourceScene != (int)map.gameObject.scene.handle)
+                sourceScene != map.gameObject.scene.handle)
             {
                 ClearProxies();
                 sourceMapId = map.GetInstanceID();
-                sourceScene = (int)map.gameObject.scene.handle;
+                sourceScene = map.gameObject.scene.handle;
                 hasFrame = diagnosedFrame = hasShown = false;
             }
             // Bad sizes or centres return false without touching hasFrame, so the previous frame
@@ -238,20 +238,17 @@ namespace AlwaysMap
                 float minimum = center.y, maximum = center.y;
                 foreach (Draw draw in draws)
                 {
-                    // Copied because the foreach iteration variable cannot be passed by value once
-                    // changed; SyncProxy also places and enables the proxy here, before the camera
-                    // renders.
-                    Draw captured = draw;
-                    SyncProxy(captured, now);
-                    Vector3 meshCenter = captured.matrix.MultiplyPoint3x4(
-                        captured.mesh.bounds.center);
-                    Vector3 extents = captured.mesh.bounds.extents;
+                    // SyncProxy places and enables the proxy here, before the camera renders.
+                    SyncProxy(draw, now);
+                    Vector3 meshCenter = draw.matrix.MultiplyPoint3x4(
+                        draw.mesh.bounds.center);
+                    Vector3 extents = draw.mesh.bounds.extents;
                     // Vertical half-extent of the transformed box, from the absolute second-row
                     // matrix entries. For a mesh with extents (2,1,3) rotated 90° about X, the row
                     // is (0,0,-1), giving 3.
-                    float halfHeight = Mathf.Abs(captured.matrix.m10) * extents.x +
-                                       Mathf.Abs(captured.matrix.m11) * extents.y +
-                                       Mathf.Abs(captured.matrix.m12) * extents.z;
+                    float halfHeight = Mathf.Abs(draw.matrix.m10) * extents.x +
+                                       Mathf.Abs(draw.matrix.m11) * extents.y +
+                                       Mathf.Abs(draw.matrix.m12) * extents.z;
                     maximum = Mathf.Max(maximum, meshCenter.y + halfHeight);
                     minimum = Mathf.Min(minimum, meshCenter.y - halfHeight);
                 }
