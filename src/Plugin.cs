@@ -2178,9 +2178,6 @@ public sealed class Plugin : BaseUnityPlugin {
     /// arrow.
     /// </summary>
     void DrawMarkerLabel(Vector2 point, string label, Color color) {
-        Color old = GUI.color;
-        GUI.color = color;
-        GUI.color = old;
         ShadowText(new Rect(point.x + 9, point.y - 8, 170, 20), label, color, small);
     }
 
